@@ -313,7 +313,7 @@ public static class AlbumLicense
                     string code = root.GetProperty("code").GetString() ?? "";
                     // CancelSignIn may already have cleared _link; the code is then not shown.
                     lock (Gate) { if (_link is not null) _link.Code = code; _version++; }
-                    Open(url);
+                    Open(LocalPage(url, link.Cancel.Token) ?? url);
                     var answer = await Http.GetFromJsonAsync<JsonElement>(
                         Url + $"/v1/account/device?device={Uri.EscapeDataString(device)}", link.Cancel.Token);
                     if (answer.TryGetProperty("key", out var keyElement))

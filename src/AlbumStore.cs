@@ -32,8 +32,10 @@ public sealed partial class AlbumStore
     /// Upper bound for the uncompressed content read from one archive.
     private const long MaxUnpacked = 2147483648L;
 
+    // Create: where the documents folder does not exist yet, the path is still that folder's,
+    // not an empty one that would put the album under the working directory.
     public static string Syralin => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Syralin");
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "Syralin");
     public static string DefaultFolder => Path.Combine(Syralin, "Sammelkartenheft");
 
     public const string Extension = ".lalbum";
