@@ -6,13 +6,15 @@ using Xunit;
 namespace Sammelkartenheft.Tests;
 
 /// The rules that the album jobs rest on, on AlbumStore itself.
-public sealed class AlbumStoreRules
+public sealed class AlbumStoreRules : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory().FullName;
     readonly AlbumStore _store;
 
     public AlbumStoreRules() =>
         _store = new AlbumStore(Path.Combine(_dir, "album")) { DesignsFile = Path.Combine(_dir, "designs.json") };
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     string InAlbum(params string[] parts) => Path.Combine([_store.Folder, .. parts]);
 

@@ -68,5 +68,6 @@ public sealed class Started : IDisposable
         _factory.Dispose();
         _stub.Kill();
         _stub.Dispose();
+        Directory.Delete(Home, true);
     }
 }
