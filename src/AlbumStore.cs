@@ -52,11 +52,11 @@ public sealed partial class AlbumStore
     /// The first character cannot be '.', and no '/' or '\' is allowed, so an id cannot name "..",
     /// a hidden file or a path. Length is 1 to 100.
     /// </summary>
-    [GeneratedRegex(@"^[A-Za-z0-9_\-][A-Za-z0-9_.\-]{0,99}$")]
+    [GeneratedRegex(@"^[A-Za-z0-9_\-][A-Za-z0-9_.\-]{0,99}\z")]
     private static partial Regex IdPattern();
     public static bool ValidId(string id) => IdPattern().IsMatch(id);
 
-    [GeneratedRegex(@"^img/[0-9a-f]{32}\.(webp|png|jpg|gif|svg)$")]
+    [GeneratedRegex(@"^img/[0-9a-f]{32}\.(webp|png|jpg|gif|svg)\z")]
     private static partial Regex ImgEntry();
 
     private static readonly Dictionary<string, string> MimeOfExt = new()

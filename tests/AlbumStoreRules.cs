@@ -20,6 +20,13 @@ public sealed class AlbumStoreRules : IDisposable
 
     static JsonObject Parse(string json) => JsonNode.Parse(json)!.AsObject();
 
+    static void AddEntry(string archive, string name, string text)
+    {
+        using var zip = ZipFile.Open(archive, ZipArchiveMode.Update);
+        using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+        writer.Write(text);
+    }
+
     [Fact]
     public void InvalidIdsAndJsonAreRefusedAndSkippedOnLoad()
     {
@@ -73,6 +80,7 @@ public sealed class AlbumStoreRules : IDisposable
         Assert.Equal(1, written.Pictures);
         using (var zip = ZipFile.OpenRead(written.File))
             Assert.Single(zip.Entries, e => e.FullName.StartsWith("img/"));
+        AddEntry(written.File, "img/" + new string('0', 32) + ".png\n", "x"); // not a picture entry
         var cards = Parse(AlbumStore.Open(written.File))["cards"]!;
         Assert.Equal(picture, cards["a"]!["layers"]![0]!.GetValue<string>());
         Assert.Equal(picture, cards["b"]!["front"]!.GetValue<string>());
@@ -102,6 +110,7 @@ public sealed class AlbumStoreRules : IDisposable
         _store.WriteCard("old", "{}");
         _store.WriteDesigns("{\"favorites\":[{\"id\":\"1\"},{\"id\":\"2\"}],\"starred\":{\"gold\":[\"a\"]}}");
         var backup = _store.Export(true, true, null).File;
+        AddEntry(backup, "cards/nl\n.json", "{}"); // not a card id
         Assert.Equal("not a backup", Assert.Throws<InvalidDataException>(() => _store.Restore(_store.Export(false, false, null).File)).Message);
         _store.DeleteCard("old");
         _store.WriteCard("new", "{}");
