@@ -152,7 +152,7 @@ public sealed partial class AlbumStore
         var state = JsonNode.Parse(ReadJson(StateFile) ?? "{}") as JsonObject ?? new();
         var pages = state["pages"] as JsonArray ?? new();
         // These are the ids of cards placed in page slots. Empty slots drop out.
-        var pictures = new HashSet<string>(pages.OfType<JsonObject>()
+        var placed = new HashSet<string>(pages.OfType<JsonObject>()
             .SelectMany(p => { var s = p["slots"] as JsonArray ?? new(); return s.Select(x => x?.GetValue<string>()); })
             .OfType<string>(),
             StringComparer.Ordinal);
@@ -164,7 +164,7 @@ public sealed partial class AlbumStore
                 if (!ValidId(id))
                     continue;
                 // A share leaves out cards not placed on any page.
-                if (!backup && !pictures.Contains(id))
+                if (!backup && !placed.Contains(id))
                     continue;
                 var text = ReadJson(path);
                 if (text is null) continue;
@@ -207,9 +207,9 @@ public sealed partial class AlbumStore
             Put(zip, "heft.json", backup ? state.ToJsonString() : new JsonObject { ["pages"] = pages.DeepClone() }.ToJsonString());
             if (backup)
             {
-                var favorites = ReadJson(DesignsFile);
-                if (favorites is not null)
-                    Put(zip, "designs.json", favorites);
+                var designs = ReadJson(DesignsFile);
+                if (designs is not null)
+                    Put(zip, "designs.json", designs);
             }
             foreach (var (entryId, card) in loaded)
             {
@@ -303,8 +303,8 @@ public sealed partial class AlbumStore
                 ["state"] = Read(zip, "heft.json", ref budget) is { } st ? JsonNode.Parse(st) : new JsonObject(),
                 ["cards"] = cards,
             };
-            if (Read(zip, "designs.json", ref budget) is { } fav)
-                album["designs"] = JsonNode.Parse(fav);
+            if (Read(zip, "designs.json", ref budget) is { } designs)
+                album["designs"] = JsonNode.Parse(designs);
             return album.ToJsonString();
         }
     }
