@@ -411,30 +411,29 @@ public sealed partial class AlbumStore
             ["format"] = "syralin-card-designs",
             ["version"] = 1,
         };
-        var merged = ours;
         // If the other file is not an object, ours is returned unchanged.
         if (JsonNode.Parse(theirs) is not JsonObject other)
-            return merged.ToJsonString();
+            return ours.ToJsonString();
 
         // Favourites are matched by id. Entries without an id share the key null, so only the
         // first such one is added.
-        var preference = merged["favorites"] as JsonArray ?? (JsonArray)(merged["favorites"] = new JsonArray())!;
-        var known = preference.OfType<JsonObject>().Select(p => p["id"]?.ToString()).ToHashSet();
+        var favorites = ours["favorites"] as JsonArray ?? (JsonArray)(ours["favorites"] = new JsonArray())!;
+        var known = favorites.OfType<JsonObject>().Select(p => p["id"]?.ToString()).ToHashSet();
         foreach (var card in (other["favorites"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
             if (known.Add(card["id"]?.ToString()))
-                preference.Add(card.DeepClone());
+                favorites.Add(card.DeepClone());
 
-        var starred = merged["starred"] as JsonObject ?? (JsonObject)(merged["starred"] = new JsonObject())!;
+        var starred = ours["starred"] as JsonObject ?? (JsonObject)(ours["starred"] = new JsonObject())!;
         foreach (var (tier, listing) in other["starred"] as JsonObject ?? new JsonObject())
         {
             // Starred entries are merged per tier, compared by their JSON text.
-            var mine2 = starred[tier] as JsonArray ?? (JsonArray)(starred[tier] = new JsonArray())!;
-            var known2 = mine2.Select(x => x?.ToString()).ToHashSet();
+            var ourTier = starred[tier] as JsonArray ?? (JsonArray)(starred[tier] = new JsonArray())!;
+            var knownInTier = ourTier.Select(x => x?.ToString()).ToHashSet();
             foreach (var x in listing as JsonArray ?? new JsonArray())
-                if (known2.Add(x?.ToString())) mine2.Add(x?.DeepClone());
+                if (knownInTier.Add(x?.ToString())) ourTier.Add(x?.DeepClone());
         }
 
-        return merged.ToJsonString();
+        return ours.ToJsonString();
     }
 
     /// Replaces embedded pictures in a card by references to entries in the archive.
