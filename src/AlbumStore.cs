@@ -474,14 +474,14 @@ public sealed partial class AlbumStore
         if (node is not JsonValue v || !v.TryGetValue<string>(out var value)
             || !value.StartsWith("data:image/", StringComparison.Ordinal))
             return null;
-        var comma = value.IndexOf(";base64,", StringComparison.Ordinal);
-        if (comma < 0) return null;
-        var mime = value["data:".Length..comma];
+        var mimeEnd = value.IndexOf(";base64,", StringComparison.Ordinal);
+        if (mimeEnd < 0) return null;
+        var mime = value["data:".Length..mimeEnd];
         // This is a reverse lookup: "image/jpeg" gives "jpg". Unknown types stay embedded.
         var ext = MimeOfExt.FirstOrDefault(p => p.Value == mime).Key;
         if (ext is null) return null;
         byte[] bytes;
-        try { bytes = Convert.FromBase64String(value[(comma + ";base64,".Length)..]); }
+        try { bytes = Convert.FromBase64String(value[(mimeEnd + ";base64,".Length)..]); }
         catch (FormatException) { return null; }
         // The first 16 bytes of the SHA-256 digest give 32 lowercase hex characters, the form
         // ImgEntry accepts. Equal bytes give equal names, so each picture is stored once per
@@ -555,9 +555,9 @@ public sealed partial class AlbumStore
         var stem = Path.Combine(Path.GetDirectoryName(file)!, Path.GetFileNameWithoutExtension(file));
         var ext = Path.GetExtension(file);
         // Numbering starts at 2: "x.lalbum" becomes "x (2).lalbum".
-        for (var clutch = 2; ; clutch++)
-            if (!File.Exists($"{stem} ({clutch}){ext}"))
-                return $"{stem} ({clutch}){ext}";
+        for (var number = 2; ; number++)
+            if (!File.Exists($"{stem} ({number}){ext}"))
+                return $"{stem} ({number}){ext}";
     }
     public sealed record Written(string File, long Bytes, int Cards, int Pictures);
 }
